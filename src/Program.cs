@@ -117,6 +117,9 @@ namespace BeachWaves
                 if (parentHandle == IntPtr.Zero) return;
                 ScreenForm f = new ScreenForm(Rectangle.Empty, false, parentHandle);
                 f.FormClosed += delegate { Application.Exit(); };
+                // Once the host window is gone the form's window went with it, and Close only
+                // disposes the form without raising FormClosed.
+                f.Disposed += delegate { Application.Exit(); };
                 f.Show();
                 Application.Run();
             }
