@@ -32,17 +32,23 @@ namespace BeachWaves.Tests
             Assert.Equal("waves=7\nvolume=9\n", File.ReadAllText(SettingsFile));
         }
 
-        [Fact]
-        public void SaveStoresTheTrackbarsAndWritesTheFile()
+        /// <summary>Opens the dialog on waves 50, volume 30, moves the trackbars to 80 and 0 and clicks the button.</summary>
+        static SettingsForm MoveAndClick(string button)
         {
-            Write("");
             Settings.Waves = 50; Settings.Volume = 30;
             SettingsForm f = new SettingsForm();
             f.Show();
             TrackBar[] bars = f.Controls.OfType<TrackBar>().ToArray();
             bars[0].Value = 80; bars[1].Value = 0;
-            f.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick();
-            Assert.True(f.IsDisposed);
+            f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+            return f;
+        }
+
+        [Fact]
+        public void SaveStoresTheTrackbarsAndWritesTheFile()
+        {
+            Write("");
+            Assert.True(MoveAndClick("Save").IsDisposed);
             Assert.Equal(80, Settings.Waves);
             Assert.Equal(0, Settings.Volume);
             Assert.Equal("waves=80\r\nvolume=0\r\n", File.ReadAllText(SettingsFile));
@@ -52,13 +58,9 @@ namespace BeachWaves.Tests
         public void CancelKeepsTheSettingsAndTheFile()
         {
             Write("waves=5\n");
-            Settings.Waves = 50; Settings.Volume = 30;
-            SettingsForm f = new SettingsForm();
-            f.Show();
-            f.Controls.OfType<TrackBar>().First().Value = 80;
-            f.Controls.OfType<Button>().First(b => b.Text == "Cancel").PerformClick();
-            Assert.True(f.IsDisposed);
+            Assert.True(MoveAndClick("Cancel").IsDisposed);
             Assert.Equal(50, Settings.Waves);
+            Assert.Equal(30, Settings.Volume);
             Assert.Equal("waves=5\n", File.ReadAllText(SettingsFile));
         }
 
