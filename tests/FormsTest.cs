@@ -28,6 +28,12 @@ namespace BeachWaves.Tests
             Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", Path.Combine(Stubs, "asound.conf"));
         }
 
+        protected static void Write(string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+            File.WriteAllText(SettingsFile, text);
+        }
+
         protected static object Call(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);

@@ -32,8 +32,7 @@ namespace BeachWaves.Tests
         [InlineData(30)]
         public void SaverShowsAFormPerScreenEndsOnAKeyAndPlaysSoundAboveVolumeZero(int volume)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
-            File.WriteAllText(SettingsFile, "volume=" + volume);
+            Write("volume=" + volume);
             File.Delete(Sound);
             Rectangle[] bounds = null;
             Form[] seen = RunMain(1500, forms =>

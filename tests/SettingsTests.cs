@@ -7,12 +7,6 @@ namespace BeachWaves.Tests
 {
     public class SettingsTests : FormsTest
     {
-        static void Write(string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
-            File.WriteAllText(SettingsFile, text);
-        }
-
         [Theory]
         [InlineData()]
         [InlineData("/c")]
