@@ -484,20 +484,20 @@ namespace BeachWaves
         {
             // 24 s at 22050 samples per second.
             int TOTAL = 529200;  // 24 s
-            int DECAY_N = 11025; // 0.5 s crossfade at the loop point so the tail joins the start cleanly
+            int FADE_N = 11025; // 0.5 s crossfade at the loop point so the tail joins the start cleanly
             Random rng = new Random();
 
             // Level envelope: three swells, each rising quickly and then dying away.
             double[] level = new double[TOTAL];
             double[] wsum = new double[TOTAL];
             // With these values the last swell ends exactly at TOTAL.
-            double[] mmul = { 0.0, 7.0, 15.5 };  // s: start of each swell
-            double[] rise = { 7, 8.5, 8.5 };   // s: length of each swell
+            double[] starts = { 0.0, 7.0, 15.5 };  // s: start of each swell
+            double[] lengths = { 7, 8.5, 8.5 };   // s: length of each swell
             double[] scale = { 1.0, 0.75, 0.9 };
             for (int h = 0; h < 3; h++)
             {
-                int rn = (int)(rise[h] * 22050);
-                int start = (int)(mmul[h] * 22050);
+                int rn = (int)(lengths[h] * 22050);
+                int start = (int)(starts[h] * 22050);
                 for (int i = 0; i < rn; i++)
                 {
                     double t = i / (double)rn;
@@ -506,58 +506,58 @@ namespace BeachWaves
                     v *= 1 - Smooth(0.65, 1.0, t);  // fade to zero near the end of the swell
                     int idx = start + i;
                     if (idx >= TOTAL) continue;
-                    double cc = v * scale[h];
-                    level[idx] += cc;
-                    wsum[idx] += cc * (0.7 - 1.2 * t);  // pan position drifts across during each swell
+                    double amount = v * scale[h];
+                    level[idx] += amount;
+                    wsum[idx] += amount * (0.7 - 1.2 * t);  // pan position drifts across during each swell
                 }
             }
-            double[] cWeight = new double[TOTAL];  // pan position from the swells' envelopes
+            double[] pan = new double[TOTAL];  // pan position from the swells' envelopes
             for (int i = 0; i < TOTAL; i++)
             {
                 // Level-weighted mean of the drift, which runs from 0.7 to -0.5. The 0.22 pulls
                 // quiet stretches toward centre and keeps the divisor above zero.
-                cWeight[i] = wsum[i] / (level[i] + 0.22);
+                pan[i] = wsum[i] / (level[i] + 0.22);
                 // The 0.18 floor keeps the surf from going fully quiet; overlapping swells
                 // saturate at 1.
                 level[i] = 0.18 + 0.82 * Math.Min(1.0, level[i]);
             }
 
             // Filtered noise: a low-pass whose cutoff follows the level, plus hiss and low rumble.
-            double[] noise = new double[TOTAL + DECAY_N];  // rendered past the end for the loop crossfade
+            double[] noise = new double[TOTAL + FADE_N];  // rendered past the end for the loop crossfade
             double b1 = 0, b2 = 0, b3 = 0; // short pink filter
-            double sHigh = 0, sBody = 0, sHp = 0; // moving low-pass, 2 kHz low-pass, 120 Hz low-pass
-            double lp = 1 - Math.Exp(-2 * Math.PI * 120.0 / 22050);       // low-pass ~120 Hz: low rumble
+            double sMoving = 0, sBody = 0, sRumble = 0; // moving low-pass, 2 kHz low-pass, 120 Hz low-pass
+            double lpRumble = 1 - Math.Exp(-2 * Math.PI * 120.0 / 22050);  // low-pass ~120 Hz: low rumble
             double lpBody = 1 - Math.Exp(-2 * Math.PI * 2000.0 / 22050);  // low-pass ~2 kHz: what lies above it is the hiss
             // Filter states carry on past TOTAL, so the extra samples continue seamlessly from the
             // loop's last sample.
             for (int i = 0; i < noise.Length; i++)
             {
-                double c255 = level[i % TOTAL];  // the envelope wraps past the end
+                double env = level[i % TOTAL];  // the envelope wraps past the end
                 double white = rng.NextDouble() * 2 - 1;
                 b1 = 0.99765 * b1 + white * 0.0990460;
                 b2 = 0.9630 * b2 + white * 0.2965164;
                 b3 = 0.57 * b3 + white * 1.0526913;
                 double pink = (b1 + b2 + b3 + white * 0.1848) * 0.25;
-                double fc = 250 + 3200 * Math.Pow(c255, 1.2);  // cutoff rises from ~660 Hz (calm) to ~3450 Hz (active)
+                double fc = 250 + 3200 * Math.Pow(env, 1.2);  // cutoff rises from ~660 Hz (calm) to ~3450 Hz (active)
                 // One-pole low-pass coefficient for cutoff fc at 22050 Hz.
                 double alpha = 1 - Math.Exp(-2 * Math.PI * fc / 22050);
-                sHigh += alpha * (pink - sHigh);   // moving low-pass (gated by the envelope)
+                sMoving += alpha * (pink - sMoving);  // moving low-pass (gated by the envelope)
                 sBody += lpBody * (pink - sBody);  // fixed 2 kHz low-pass
-                sHp += lp * (pink - sHp);          // low rumble
+                sRumble += lpRumble * (pink - sRumble);  // low rumble
                 double hp = pink - sBody;
                 // Hiss scales with the square of the level, so it is heard mostly near swell
                 // peaks.
-                noise[i] = c255 * sHigh + 0.35 * c255 * c255 * hp + (0.3 + 0.5 * c255) * sHp;
+                noise[i] = env * sMoving + 0.35 * env * env * hp + (0.3 + 0.5 * env) * sRumble;
             }
 
             // Linear crossfade of the rendered tail into the start, then take the loop
             double[] loop = new double[TOTAL];
             for (int i = 0; i < TOTAL; i++) loop[i] = noise[i];
-            // At i = 0 the output is the rendered continuation of the last sample; by DECAY_N it
+            // At i = 0 the output is the rendered continuation of the last sample; by FADE_N it
             // is the plain start.
-            for (int i = 0; i < DECAY_N; i++)
+            for (int i = 0; i < FADE_N; i++)
             {
-                double u = i / (double)DECAY_N;
+                double u = i / (double)FADE_N;
                 loop[i] = noise[i] * u + noise[TOTAL + i] * (1.0 - u);
             }
 
@@ -584,12 +584,11 @@ namespace BeachWaves
             for (int i = 0; i < TOTAL; i++)
             {
                 double baseV = loop[i] * outAmp;
-                double wf = cWeight[i];
-                double angle = (wf + 1) * Math.PI / 4;  // constant-power pan: 0 is centre, positive leans right, negative left
+                double angle = (pan[i] + 1) * Math.PI / 4;  // constant-power pan: 0 is centre, positive leans right, negative left
                 double left = baseV * Math.Cos(angle);
                 double right = baseV * Math.Sin(angle);
-                double pk = 1.4142;  // compensate so the centre keeps full level
-                left *= pk; right *= pk;
+                double boost = 1.4142;  // compensate so the centre keeps full level
+                left *= boost; right *= boost;
                 // Off-centre pans can exceed 1 after the boost, so both channels are clipped.
                 if (left > 1) left = 1; else if (left < -1) left = -1;
                 if (right > 1) right = 1; else if (right < -1) right = -1;
