@@ -159,8 +159,8 @@ namespace BeachWaves
         Point mouseStart;
         bool mouseSet;
         PointF[] pts;
-        int[] lv;
-        int[] wbk;
+        int[] alphaLevels;
+        int[] widthBands;
 
         static float Rand(double a, double b) { return (float)(a + R.NextDouble() * (b - a)); }
         static float Clamp01(float v) { return v < 0 ? 0 : (v > 1 ? 1 : v); }
@@ -236,7 +236,7 @@ namespace BeachWaves
             for (int i = 0; i < 4; i++)
             {
                 Wave w = NewWave();
-                w.Age = ((float)i + Rand(0.1, 0.9)) * w.Travel / 4.2f;
+                w.Age = (i + Rand(0.1, 0.9)) * w.Travel / 4.2f;
                 waves.Add(w);
             }
             timer = new Timer();
@@ -365,7 +365,7 @@ namespace BeachWaves
             // The extra points let the last sample reach the bottom edge, where y is clamped to H.
             int n = (int)(H / step) + 2;
             // Buffers are reused across calls and only ever grow.
-            if (pts == null || pts.Length < n) { pts = new PointF[n]; lv = new int[n]; wbk = new int[n]; }
+            if (pts == null || pts.Length < n) { pts = new PointF[n]; alphaLevels = new int[n]; widthBands = new int[n]; }
             for (int i = 0; i < n; i++)
             {
                 float y = Math.Min(i * step, H), v = Clamp01(y / H);
@@ -375,16 +375,16 @@ namespace BeachWaves
                 float nl = Clamp01((0.5f + 0.8f * Noise(y / k, seed + w.Age * 0.3f) - (0.1f + 0.25f * m)) / 0.6f);
                 // Opacity is quantised to 0..16 and width to 8 height bands, so neighbouring
                 // points can share one pen and one DrawLines call.
-                lv[i] = (int)(Clamp01(alpha * (0.4f + 0.6f * v) * nl) * 16 + 0.5f);
-                wbk[i] = Math.Min(7, (int)(v * 8));
+                alphaLevels[i] = (int)(Clamp01(alpha * (0.4f + 0.6f * v) * nl) * 16 + 0.5f);
+                widthBands[i] = Math.Min(7, (int)(v * 8));
             }
             Pen[] cache = new Pen[17 * 8];
             int idx = 0;
             while (idx < n)
             {
-                int li = lv[idx], wb = wbk[idx];
+                int li = alphaLevels[idx], wb = widthBands[idx];
                 int j = idx;
-                while (j + 1 < n && lv[j + 1] == li && wbk[j + 1] == wb) j++;
+                while (j + 1 < n && alphaLevels[j + 1] == li && widthBands[j + 1] == wb) j++;
                 if (li > 0)
                 {
                     // Each run takes one point of the next run so consecutive pieces stay joined.
@@ -421,9 +421,9 @@ namespace BeachWaves
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
             float W = ClientSize.Width, k = K;
-            float startTilt = W * 1.0f + ClientSize.Height * 0.25f;  // inflow line reaches beyond the tilted outer edge
-            float endTilt = W * 0.24f;
-            float rockAmp = W * 0.035f;
+            float startPos = W + ClientSize.Height * 0.25f;  // inflow line reaches beyond the tilted outer edge
+            float endPos = W * 0.24f;
+            float swashAmp = W * 0.035f;
 
             foreach (Wave w in waves)
             {
@@ -434,7 +434,7 @@ namespace BeachWaves
                     // Blend of an ease-in and an ease-out, 0 at tau 0 and 1 at tau 1; tau 0.5
                     // gives about 0.55.
                     p = 0.5f * (float)Math.Pow(tau, 1.5) + 0.5f * (1 - (1 - tau) * (1 - tau));
-                    s = startTilt + (endTilt - startTilt) * p;
+                    s = startPos + (endPos - startPos) * p;
                     // Fades in over the first tenth of the travel.
                     alpha = w.Bright * Smooth(0f, 0.10f, tau) * (0.6f + 0.4f * tau);
                 }
@@ -442,9 +442,9 @@ namespace BeachWaves
                 {
                     p = 1f;
                     float swash = (w.Age - w.Travel) / w.RunDur;
-                    // Pulls back by up to rockAmp at mid-swash and is back at endTilt at both
+                    // Pulls back by up to swashAmp at mid-swash and is back at endPos at both
                     // ends, so the hand-over from travel is continuous.
-                    s = endTilt - rockAmp * 4f * swash * (1f - swash);
+                    s = endPos - swashAmp * 4f * swash * (1f - swash);
                     alpha = w.Bright * (1 - Smooth(0.15f, 1f, swash));
                 }
                 float m = Smooth(0.55f, 1f, p);  // tilt fade-out tied to progress, not time
