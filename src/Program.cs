@@ -38,8 +38,7 @@ namespace BeachWaves
             try
             {
                 if (!File.Exists(FilePath)) return;
-                string[] lines = File.ReadAllLines(FilePath);
-                foreach (string line in lines)
+                foreach (string line in File.ReadAllLines(FilePath))
                 {
                     string[] parts = line.Split('=');
                     if (parts.Length != 2) continue;
@@ -125,8 +124,7 @@ namespace BeachWaves
             }
             else
             {
-                SettingsForm f = new SettingsForm();
-                using (f)
+                using (SettingsForm f = new SettingsForm())
                 {
                     if (parentHandle != IntPtr.Zero) f.ShowDialog(new Win32Owner(parentHandle));
                     else f.ShowDialog();
