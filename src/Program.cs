@@ -494,11 +494,11 @@ namespace BeachWaves
             double[] scale = { 1.0, 0.75, 0.9 };
             for (int h = 0; h < 3; h++)
             {
-                int rn = (int)(lengths[h] * 22050);
+                int samples = (int)(lengths[h] * 22050);
                 int start = (int)(starts[h] * 22050);
-                for (int i = 0; i < rn; i++)
+                for (int i = 0; i < samples; i++)
                 {
-                    double t = i / (double)rn;
+                    double t = i / (double)samples;
                     // Peaks at 1 at 38% of the swell.
                     double v = t < 0.38 ? Math.Pow(t / 0.38, 2.0) : Math.Exp(-(t - 0.38) / 0.14);  // rise, then decay
                     v *= 1 - Smooth(0.65, 1.0, t);  // fade to zero near the end of the swell
